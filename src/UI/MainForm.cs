@@ -526,7 +526,7 @@ namespace WemAdImporter.UI
                 var results = _engine.Run(
                     _items, site,
                     System.Environment.UserDomainName + "\\" + System.Environment.UserName,
-                    dryRun: false);
+                    writeChangeLog: false);
 
                 // Skipped results count as successful but are not reported as imported.
                 int ok = results.Count(r => r.Success && !r.Skipped);
