@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the stand-ins of stubs/ (slapd for Active Directory, tds_server.py for SQL Server) in a scratch
-# folder, runs the command given, and stops them again. Ports and login are settings, with these defaults.
+# folder, runs the command given (under Xvfb when there is no display), and stops them again.
+# Ports and login are settings, with these defaults.
 set -u
 stubs=$(cd "$(dirname "$0")" && pwd)
 export AD_STUB_LDAP=${AD_STUB_LDAP:-127.0.0.1:3890}
@@ -20,4 +21,5 @@ for _ in $(seq 50); do
   (exec 3<>"/dev/tcp/127.0.0.1/$WEM_STUB_PORT") 2>/dev/null && [ -s "$run/slapd.pid" ] && break
   sleep 0.2
 done
+[ -n "${DISPLAY:-}" ] || set -- xvfb-run -a "$@"
 "$@"

@@ -528,6 +528,10 @@ namespace WemAdImporter.UI
                     System.Environment.UserDomainName + "\\" + System.Environment.UserName,
                     writeChangeLog: false);
 
+                // Groups are reloaded before the report, so newly written groups show as EXISTS and
+                // the reload message does not replace the "Done" line in the status bar.
+                LoadGroupsForSelectedOu();
+
                 // Skipped results count as successful but are not reported as imported.
                 int ok = results.Count(r => r.Success && !r.Skipped);
                 int fail = results.Count(r => !r.Success);
@@ -539,9 +543,6 @@ namespace WemAdImporter.UI
                         results.Where(r => !r.Success).Select(r => r.GroupName + ": " + r.Message));
                     MessageBox.Show(msg, "Import errors", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
-
-                // Groups are reloaded after import so that newly written groups show as EXISTS.
-                LoadGroupsForSelectedOu();
             }
             catch (Exception ex)
             {
