@@ -44,6 +44,7 @@ namespace WemAdImporter.UI
             AddRow("Database:", _txtDatabase, 54);
             _rbWindows.SetBounds(130, 90, 290, 24);
             _rbSql.SetBounds(130, 116, 290, 24);
+            Controls.AddRange(new Control[] { _rbWindows, _rbSql });
             AddRow("User:", _txtUser, 148);
             AddRow("Password:", _txtPassword, 182);
             _rbWindows.CheckedChanged += delegate { UpdateLoginFields(); };
@@ -55,7 +56,7 @@ namespace WemAdImporter.UI
             UiTheme.StyleSecondaryButton(cancel);
             AcceptButton = ok;
             CancelButton = cancel;
-            Controls.AddRange(new Control[] { _rbWindows, _rbSql, ok, cancel });
+            Controls.AddRange(new Control[] { ok, cancel });
         }
 
         /// <summary>

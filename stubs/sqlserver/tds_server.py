@@ -34,6 +34,10 @@ def b_varbyte(data):
     return bytes([len(data)]) + data
 
 
+def b_ushort(data):
+    return struct.pack("<H", len(data)) + data
+
+
 def token(kind, body):
     return bytes([kind]) + struct.pack("<H", len(body)) + body
 
@@ -70,9 +74,6 @@ def result_set(cursor):
                 out += b"\xFF\xFF" if value is None else b_ushort(str(value).encode("utf-16-le"))
     return out, len(rows)
 
-
-def b_ushort(data):
-    return struct.pack("<H", len(data)) + data
 
 
 def split_statements(sql):
