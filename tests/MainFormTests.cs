@@ -23,6 +23,7 @@ namespace WemAdImporter.Tests
 
         public void Dispose()
         {
+            Registry.LocalMachine.DeleteSubKeyTree(WemRepositoryTests.LocatorKey, false);
             _form.Dispose();
         }
 
