@@ -4,7 +4,7 @@ statement to SQLite, speaking only as much of the protocol as the program's call
 PRELOGIN without encryption, LOGIN7 with one SQL Server login, SQL batches, sp_executesql RPCs and the
 transaction-manager requests. At each start a fresh database file is loaded from wem.sql beside this file.
 
-    python3 tds_server.py --port 14330 --user wem --password secret --database WEM --file /tmp/wem.db
+    python3 tds_server.py --port 14330 --user wem --password secret --database WEM --file wem.db
 """
 import argparse
 import itertools
@@ -21,9 +21,9 @@ transaction_ids = itertools.count(1)
 
 
 class SqlError(Exception):
-    def __init__(self, number, message, severity=16):
+    def __init__(self, number, message):
         super().__init__(message)
-        self.number, self.severity = number, severity
+        self.number = number
 
 
 def b_varchar(text):
@@ -73,7 +73,6 @@ def result_set(cursor):
             else:
                 out += b"\xFF\xFF" if value is None else b_ushort(str(value).encode("utf-16-le"))
     return out, len(rows)
-
 
 
 def split_statements(sql):
