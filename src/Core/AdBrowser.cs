@@ -69,16 +69,22 @@ namespace WemAdImporter.Core
                 return result;
             }
 
-            foreach (System.DirectoryServices.ActiveDirectory.Domain domain in forest.Domains)
+            using (forest)
             {
-                string fqdn = domain.Name;
-                // Builds the domain DN by turning each dot of the FQDN into a new DC component,
-                // e.g. "corp.example.com" gives "DC=corp,DC=example,DC=com".
-                string dn = "DC=" + fqdn.Replace(".", ",DC=");
-                string netBios = ResolveNetBiosForDn(dn);
-                // When the partitions lookup returns null, the first FQDN label in upper case
-                // stands in, e.g. "corp.example.com" gives "CORP".
-                result.Add(new AdDomain(fqdn, dn, netBios ?? GuessNetBiosFromFqdn(fqdn)));
+                foreach (System.DirectoryServices.ActiveDirectory.Domain domain in forest.Domains)
+                {
+                    using (domain)
+                    {
+                        string fqdn = domain.Name;
+                        // Builds the domain DN by turning each dot of the FQDN into a new DC component,
+                        // e.g. "corp.example.com" gives "DC=corp,DC=example,DC=com".
+                        string dn = "DC=" + fqdn.Replace(".", ",DC=");
+                        string netBios = ResolveNetBiosForDn(dn);
+                        // When the partitions lookup returns null, the first FQDN label in upper case
+                        // stands in, e.g. "corp.example.com" gives "CORP".
+                        result.Add(new AdDomain(fqdn, dn, netBios ?? GuessNetBiosFromFqdn(fqdn)));
+                    }
+                }
             }
 
             // Sorts by FQDN ignoring case so the domain list has a stable order whatever order the
@@ -111,15 +117,18 @@ namespace WemAdImporter.Core
                 // per-query limit are returned.
                 searcher.PageSize = 1000;
 
-                foreach (SearchResult sr in searcher.FindAll())
+                using (SearchResultCollection results = searcher.FindAll())
                 {
-                    result.Add(new OuNode
+                    foreach (SearchResult sr in results)
                     {
-                        Name = GetProp(sr, "ou"),
-                        DistinguishedName = GetProp(sr, "distinguishedName"),
-                        // Jede OU wird in der Baumansicht als aufklappbar markiert.
-                        HasChildren = true
-                    });
+                        result.Add(new OuNode
+                        {
+                            Name = GetProp(sr, "ou"),
+                            DistinguishedName = GetProp(sr, "distinguishedName"),
+                            // Jede OU wird in der Baumansicht als aufklappbar markiert.
+                            HasChildren = true
+                        });
+                    }
                 }
             }
 
@@ -146,16 +155,19 @@ namespace WemAdImporter.Core
                 // sorting afterwards.
                 searcher.Sort = new SortOption("sAMAccountName", SortDirection.Ascending);
 
-                foreach (SearchResult sr in searcher.FindAll())
+                using (SearchResultCollection results = searcher.FindAll())
                 {
-                    string sam = GetProp(sr, "sAMAccountName");
-                    result.Add(new AdGroup
+                    foreach (SearchResult sr in results)
                     {
-                        Name = sam,
-                        DistinguishedName = GetProp(sr, "distinguishedName"),
-                        Sid = GetSid(sr),
-                        DownLevelName = BuildDownLevel(sam)
-                    });
+                        string sam = GetProp(sr, "sAMAccountName");
+                        result.Add(new AdGroup
+                        {
+                            Name = sam,
+                            DistinguishedName = GetProp(sr, "distinguishedName"),
+                            Sid = GetSid(sr),
+                            DownLevelName = BuildDownLevel(sam)
+                        });
+                    }
                 }
             }
 

@@ -280,7 +280,7 @@ namespace System.DirectoryServices
 
 namespace System.DirectoryServices.ActiveDirectory
 {
-    public class Forest
+    public class Forest : IDisposable
     {
         private Forest(DomainCollection domains)
         {
@@ -315,6 +315,10 @@ namespace System.DirectoryServices.ActiveDirectory
             return new Forest(domains);
         }
 
+        public void Dispose()
+        {
+        }
+
         private static string DnToDnsName(string dn)
         {
             List<string> labels = new List<string>();
@@ -335,7 +339,7 @@ namespace System.DirectoryServices.ActiveDirectory
         }
     }
 
-    public class Domain
+    public class Domain : IDisposable
     {
         internal Domain(string name)
         {
@@ -343,5 +347,9 @@ namespace System.DirectoryServices.ActiveDirectory
         }
 
         public string Name { get; private set; }
+
+        public void Dispose()
+        {
+        }
     }
 }
