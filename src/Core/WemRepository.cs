@@ -44,17 +44,14 @@ namespace WemAdImporter.Core
         {
             HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             using (SqlConnection connection = Open())
-            using (SqlCommand command = new SqlCommand(
+            using (SqlCommand command = CreateCommand(connection, null,
                 "SELECT Name FROM VUEMFiltersConditions WHERE IdSite = @idSite "
-                + "UNION SELECT Name FROM VUEMFiltersRules WHERE IdSite = @idSite", connection))
+                + "UNION SELECT Name FROM VUEMFiltersRules WHERE IdSite = @idSite", "@idSite", idSite))
+            using (SqlDataReader reader = command.ExecuteReader())
             {
-                command.Parameters.AddWithValue("@idSite", idSite);
-                using (SqlDataReader reader = command.ExecuteReader())
+                while (reader.Read())
                 {
-                    while (reader.Read())
-                    {
-                        names.Add(reader.GetString(0));
-                    }
+                    names.Add(reader.GetString(0));
                 }
             }
             return names;
