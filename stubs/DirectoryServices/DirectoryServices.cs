@@ -44,37 +44,39 @@ namespace System.DirectoryServices
     /// </summary>
     internal static class LdapServer
     {
+        // One connection serves the whole process. Disconnecting closes the socket under the library's
+        // reader thread, and on Mono that can end the process with an unhandled SocketException.
+        private static LdapConnection _connection;
+
         public static List<Dictionary<string, object[]>> Search(string baseDn, SearchScope scope, string filter,
             string[] attributes, SortOption sort)
         {
-            string address = Environment.GetEnvironmentVariable("AD_STUB_LDAP");
-            if (string.IsNullOrEmpty(address)) address = "127.0.0.1:3890";
-            int colon = address.LastIndexOf(':');
-
-            LdapConnection connection = new LdapConnection();
-            try
+            if (_connection == null || !_connection.Connected)
             {
+                string address = Environment.GetEnvironmentVariable("AD_STUB_LDAP");
+                if (string.IsNullOrEmpty(address)) address = "127.0.0.1:3890";
+                int colon = address.LastIndexOf(':');
+
+                LdapConnection connection = new LdapConnection();
                 connection.Connect(address.Substring(0, colon), int.Parse(address.Substring(colon + 1)));
-                LdapSearchConstraints constraints = connection.SearchConstraints;
-                if (sort != null && !string.IsNullOrEmpty(sort.PropertyName))
-                {
-                    // The server sorts, as Active Directory does for DirectorySearcher.Sort.
-                    constraints.setControls(new LdapSortControl(
-                        new LdapSortKey(sort.PropertyName, sort.Direction == SortDirection.Descending), true));
-                }
+                _connection = connection;
+            }
 
-                List<Dictionary<string, object[]>> entries = new List<Dictionary<string, object[]>>();
-                LdapSearchResults results = connection.Search(baseDn, (int)scope, filter, attributes, false, constraints);
-                while (results.hasMore())
-                {
-                    entries.Add(ToValues(results.next()));
-                }
-                return entries;
-            }
-            finally
+            LdapSearchConstraints constraints = _connection.SearchConstraints;
+            if (sort != null && !string.IsNullOrEmpty(sort.PropertyName))
             {
-                if (connection.Connected) connection.Disconnect();
+                // The server sorts, as Active Directory does for DirectorySearcher.Sort.
+                constraints.setControls(new LdapSortControl(
+                    new LdapSortKey(sort.PropertyName, sort.Direction == SortDirection.Descending), true));
             }
+
+            List<Dictionary<string, object[]>> entries = new List<Dictionary<string, object[]>>();
+            LdapSearchResults results = _connection.Search(baseDn, (int)scope, filter, attributes, false, constraints);
+            while (results.hasMore())
+            {
+                entries.Add(ToValues(results.next()));
+            }
+            return entries;
         }
 
         private static Dictionary<string, object[]> ToValues(LdapEntry entry)
