@@ -49,11 +49,10 @@ namespace WemAdImporter.Core
                 count++;
 
                 string name = item.Group.Name;
-                string dn = item.Group.DownLevelName;
                 // The name and down-level name are escaped before they go into the quoted SQL
                 // literals. The numeric fields are formatted directly.
                 string nameEsc = SqlTemplates.Escape(name);
-                string dnEsc = SqlTemplates.Escape(dn);
+                string downLevelEsc = SqlTemplates.Escape(item.Group.DownLevelName);
 
                 // Each group gets its own transaction, so one group's failure does not roll back
                 // the others.
@@ -64,7 +63,7 @@ namespace WemAdImporter.Core
                 sb.AppendLine(string.Format(
                     "  VALUES ({0}, '{1}', '', {2}, {3}, 'Active Directory Group Match', '{4}', {5}, NULL);",
                     site.IdSite, nameEsc, 1, 50,
-                    dnEsc, 1));
+                    downLevelEsc, 1));
                 sb.AppendLine("SET @cid = SCOPE_IDENTITY();");
                 sb.AppendLine("INSERT INTO VUEMFiltersRules");
                 sb.AppendLine("  (IdSite, Name, Description, State, Conditions, RevisionId, Reserved01)");
