@@ -48,7 +48,7 @@ namespace WemAdImporter.UI
             {
                 // With the call in MainForm_Shown, treeWidth 280 and panel1Min 220 give 280, so
                 // the tree starts wider than its minimum.
-                int minForTree = System.Math.Max(panel1Min, treeWidth);
+                int minForTree = Math.Max(panel1Min, treeWidth);
 
                 // Pass 1: establish a distance that passes the built-in constraint
                 // against the current Width, then set the MinSize values.
@@ -61,7 +61,7 @@ namespace WemAdImporter.UI
                 if (minForGrid < effectiveTree)
                 {
                     // form too narrow for both — relax tree to keep grid usable
-                    effectiveTree = System.Math.Max(panel1Min, minForGrid);
+                    effectiveTree = Math.Max(panel1Min, minForGrid);
                 }
                 // SplitterDistance is set before the MinSize values because each MinSize setter
                 // checks the current distance. Setting Panel1MinSize or Panel2MinSize first could
@@ -76,8 +76,7 @@ namespace WemAdImporter.UI
                 // The tree is clamped between Panel1MinSize and whichever is smaller of treeWidth
                 // and the space left for the grid. At a split width of 1020 this is max(220,
                 // min(719, 280)) = 280.
-                int treeMax = System.Math.Max(split.Panel1MinSize, System.Math.Min(minForGrid2, treeWidth));
-                split.SplitterDistance = treeMax;
+                split.SplitterDistance = Math.Max(split.Panel1MinSize, Math.Min(minForGrid2, treeWidth));
             }
             catch { }
         }
@@ -190,10 +189,10 @@ namespace WemAdImporter.UI
 
         private void PositionRightAlignedControls()
         {
-            int hMargin = pnlHeader.ClientSize.Width - 20;
+            int rightEdge = pnlHeader.ClientSize.Width - 20;
             // The connection label is right-aligned 20 px inside the header, and the status dot
             // sits 18 px to its left.
-            lblConnState.Location = new Point(hMargin - lblConnState.PreferredWidth, 22);
+            lblConnState.Location = new Point(rightEdge - lblConnState.PreferredWidth, 22);
             lblStatusDot.Location = new Point(lblConnState.Location.X - 18, 21);
 
             btnConnect.Location = new Point(pnlConn.ClientSize.Width - btnConnect.Width - 20, 11);
@@ -266,10 +265,10 @@ namespace WemAdImporter.UI
                 {
                     foreach (var child in _ad.GetChildOus((string)node.Tag))
                     {
-                        var catNode = new TreeNode(child.Name) { Tag = child.DistinguishedName };
+                        var childNode = new TreeNode(child.Name) { Tag = child.DistinguishedName };
                         // Leaf OUs get no placeholder, so they show no expand glyph.
-                        if (child.HasChildren) catNode.Nodes.Add(new TreeNode("…"));
-                        node.Nodes.Add(catNode);
+                        if (child.HasChildren) childNode.Nodes.Add(new TreeNode("…"));
+                        node.Nodes.Add(childNode);
                     }
                 }
                 catch (Exception ex)
@@ -418,8 +417,8 @@ namespace WemAdImporter.UI
             int y = e.CellBounds.Top + (e.CellBounds.Height - h) / 2;
             var pill = new Rectangle(x, y, w, h);
 
-            using (var bg2 = new SolidBrush(bg))
-                e.Graphics.FillRectangle(bg2, pill);
+            using (var pillBrush = new SolidBrush(bg))
+                e.Graphics.FillRectangle(pillBrush, pill);
             TextRenderer.DrawText(e.Graphics, s, textFont, pill, fg,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 
@@ -525,7 +524,7 @@ namespace WemAdImporter.UI
             {
                 var results = _engine.Run(
                     _items, site,
-                    System.Environment.UserDomainName + "\\" + System.Environment.UserName,
+                    Environment.UserDomainName + "\\" + Environment.UserName,
                     writeChangeLog: false);
 
                 // Groups are reloaded before the report, so newly written groups show as EXISTS and
