@@ -160,7 +160,7 @@ namespace WemAdImporter.UI
             this.lblStatusDot.Size = new Size(14, 14);
             this.lblStatusDot.Font = new Font("Segoe UI", 11f);
             this.lblStatusDot.ForeColor = UiTheme.StatusOff;
-            this.lblStatusDot.Text = "●";
+            this.lblStatusDot.Text = UiTheme.GlyphDot;
             this.lblStatusDot.TextAlign = ContentAlignment.MiddleLeft;
             this.lblStatusDot.Anchor = AnchorStyles.Top | AnchorStyles.Right;
 

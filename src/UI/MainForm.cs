@@ -455,7 +455,7 @@ namespace WemAdImporter.UI
             int imp = _items.Count(i => i.WillImport);
             int exi = _items.Count(i => i.Status == WemObjectStatus.Exists);
             lblSummary.Text = string.Format("{0} selected · {1} will be imported · {2} existing (skipped)", sel, imp, exi);
-            btnImport.Text = string.Format("{0}  Import {1} group{2}", "▶", imp, imp == 1 ? "" : "s");
+            btnImport.Text = string.Format("{0}  Import {1} group{2}", UiTheme.GlyphPlay, imp, imp == 1 ? "" : "s");
             // Import needs at least one importable group and a target configuration set.
             btnImport.Enabled = imp > 0 && SelectedSite != null;
         }
